@@ -1051,8 +1051,11 @@ namespace Dorvatix.WebParts.Providers.WebControls.WebParts
                             var type = PageType.Load(p.PageTypeID);
                             link = string.Concat(type.FileName, "?id=", pageReferenceValue.ID);
                         }
-                        // PermanentLinkUtility has a bug which escapes chars prior to getting from factory
-                        link = p.Property["PageLinkUrl"].Value as string;
+                        else
+                        {
+                            // Other pages store their permanent link, which is read back through its GUID.
+                            link = p.Property["PageLinkUrl"].Value as string;
+                        }
 
                         // When the page has no link and its page type has no file name, a
                         // query-only URL carrying the page id is written so the reference can
