@@ -310,8 +310,8 @@ namespace EPiServer
                 {
                     status = VersionStatus.CheckedIn;
                 }
+                _status[version] = new PageVersion(version.PageLink, status, DateTime.Now, PrincipalInfo.CurrentPrincipal.Identity.Name);
                 _versions.Add(version);
-                _status[version] = new PageVersion(version.PageLink, status, DateTime.Now, HttpContext.Current == null ? string.Empty : HttpContext.Current.User.Identity.Name);
                 return version.PageLink;
             }
         }
@@ -330,8 +330,7 @@ namespace EPiServer
                 ExternalUrl = externalUrl,
                 ACL = acl,
             };
-            PageData other = _versions.Find(p => p.PageLink.ID == id);
-            page.Guid = other == null ? Guid.NewGuid() : other.Guid;
+            page.Guid = new Guid(id, 0, 0, new byte[8]);
             page.Property.AddRange(properties);
             return Save(page, SaveAction.Publish);
         }

@@ -64,7 +64,7 @@ namespace EPiServer.PlugIn
 
         public static event EventHandler SettingsChanged;
 
-        /// <summary>Sets the members that have stored values; the others keep their defaults.</summary>
+        /// <summary>Sets the members that have stored (non-empty) values; the others keep their defaults.</summary>
         public static void AutoPopulate(object plugIn)
         {
             Dictionary<string, string> values;
@@ -74,7 +74,7 @@ namespace EPiServer.PlugIn
                 {
                     return;
                 }
-                foreach (PropertyInfo property in Properties(plugIn.GetType()).Where(p => values.ContainsKey(p.Name)))
+                foreach (PropertyInfo property in Properties(plugIn.GetType()).Where(p => values.ContainsKey(p.Name) && values[p.Name].Length > 0))
                 {
                     property.SetValue(plugIn, Convert.ChangeType(values[property.Name], property.PropertyType), null);
                 }
@@ -119,7 +119,7 @@ namespace EPiServer.PlugIn
 
         protected override void CreateChildControls()
         {
-            Type plugInType = System.Web.Compilation.BuildManager.GetType(PlugInTypeName, true);
+            Type plugInType = Type.GetType(PlugInTypeName, true);
             foreach (PropertyInfo property in PlugInSettings.Properties(plugInType))
             {
                 var attribute = (PlugInPropertyAttribute)Attribute.GetCustomAttribute(property, typeof(PlugInPropertyAttribute));

@@ -31,12 +31,16 @@ namespace EPiServer
             get { return _currentPage ?? (_currentPage = DataFactory.Instance.GetPage(CurrentPageLink)); }
         }
 
-        protected override void OnInit(EventArgs e)
+        protected override void OnPreInit(EventArgs e)
         {
-            var menu = new ContextMenu();
-            Context.Items[typeof(ContextMenu)] = menu;
-            Form.Controls.Add(menu);
-            base.OnInit(e);
+            Context.Items[typeof(ContextMenu)] = new ContextMenu();
+            base.OnPreInit(e);
+        }
+
+        protected override void OnPreRenderComplete(EventArgs e)
+        {
+            base.OnPreRenderComplete(e);
+            ClientScript.RegisterStartupScript(typeof(ContextMenu), "contextmenu", ContextMenu.Current.Render(), false);
         }
     }
 
@@ -239,7 +243,7 @@ namespace EPiServer.Web.PageExtensions
     /// The page's right-click menu, enabled for users with edit access to the page; rendered as a
     /// list of items with their captions, scripts and enabled state.
     /// </summary>
-    public class ContextMenu : Control
+    public class ContextMenu
     {
         public ContextMenu()
         {
@@ -255,14 +259,14 @@ namespace EPiServer.Web.PageExtensions
 
         public string ImagePath
         {
-            get { return Page.ResolveUrl("~/App_Themes/Default/Images/Tools/"); }
+            get { return VirtualPathUtility.ToAbsolute("~/App_Themes/Default/Images/Tools/"); }
         }
 
         public bool IsMenuEnabled
         {
             get
             {
-                var page = Page as PageBase;
+                var page = HttpContext.Current.Handler as PageBase;
                 return page != null && PrincipalInfo.CurrentPrincipal.Identity.IsAuthenticated && page.CurrentPage.ACL.QueryDistinctAccess(AccessLevel.Edit);
             }
         }
@@ -272,15 +276,15 @@ namespace EPiServer.Web.PageExtensions
             return new RightClickMenuItem(caption, url, javascript, enabledScript, string.IsNullOrEmpty(imageFile) ? imageFile : ImagePath + imageFile, mode);
         }
 
-        protected override void Render(HtmlTextWriter writer)
+        internal string Render()
         {
             if (!IsMenuEnabled)
             {
-                return;
+                return string.Empty;
             }
             var html = new StringBuilder();
             Menu.Render(html);
-            writer.Write("<div id=\"contextmenu\">" + html + "</div>");
+            return "<div id=\"contextmenu\">" + html + "</div>";
         }
     }
 }

@@ -73,7 +73,8 @@ namespace System.Web.UI.WebControls.WebParts
                 writer.Write("<div class=\"webpart\" id=\"{0}\" data-type=\"{1}\" data-chrome=\"{2}\">", part.ID, part.GetType().FullName, part.ChromeState);
                 if (part.ChromeState != PartChromeState.Minimized)
                 {
-                    part.RenderControl(writer);
+                    // Mono's WebPart cannot render its own frame, so only its contents are rendered.
+                    typeof(WebControl).GetMethod("RenderContents", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(part, new object[] { writer });
                 }
                 writer.Write("</div>");
             }
@@ -537,6 +538,11 @@ namespace System.Web.UI.WebControls.WebParts
             custom["DynamicWebParts" + scope] = new PersonalizationEntry(dynamicParts.ToArray(), Personalization.Scope, false);
             state[BlobPersonalizationState.WebPartManagerPersonalizationID] = new BlobPersonalizationState.PersonalizationInfo { _controlID = BlobPersonalizationState.WebPartManagerPersonalizationID, _controlType = GetType(), _isStatic = true, _customProperties = custom };
             return state;
+        }
+
+        /// <summary>Parts are rendered by their zones; orphaned parts are not rendered.</summary>
+        protected override void Render(HtmlTextWriter writer)
+        {
         }
 
         protected override object SaveViewState()
