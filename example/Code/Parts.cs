@@ -29,7 +29,7 @@ namespace Example
         }
     }
 
-    /// <summary>A part linking to a CMS page, with an XHTML body and an internal code.</summary>
+    /// <summary>A part linking to a CMS page, with an XHTML body, an internal code and a further URL.</summary>
     public class LinkPart : WebPart
     {
         public LinkPart()
@@ -37,6 +37,7 @@ namespace Example
             Target = new PropertyPageReference();
             Body = new PropertyXhtmlString();
             Code = new PropertyString();
+            More = new PropertyUrl();
         }
 
         [Personalizable]
@@ -47,6 +48,9 @@ namespace Example
 
         [Personalizable, Searchable(false)]
         public PropertyString Code { get; set; }
+
+        [Personalizable]
+        public PropertyUrl More { get; set; }
 
         protected override void RenderContents(HtmlTextWriter writer)
         {
