@@ -20,6 +20,8 @@ namespace Dorvatix.WebParts.Providers.Tests
     /// </summary>
     public class Site : SiteHost
     {
+        public static string ExampleDirectory { get; private set; }
+
         public static Site Start()
         {
             string dir = AppDomain.CurrentDomain.BaseDirectory;
@@ -27,19 +29,31 @@ namespace Dorvatix.WebParts.Providers.Tests
             {
                 dir = Path.GetDirectoryName(dir);
             }
-            dir = Path.Combine(dir, "example");
+            dir = ExampleDirectory = Path.Combine(dir, "example");
             foreach (string assembly in new[] { typeof(SiteHost).Assembly.Location, typeof(Site).Assembly.Location })
             {
                 File.Copy(assembly, Path.Combine(dir, "bin", Path.GetFileName(assembly)), true);
             }
             var site = (Site)ApplicationHost.CreateApplicationHost(typeof(Site), "/", dir);
             site.Port = 80;
+            // The first request starts the application, which seeds the pages.
+            site.Process("GET", "/lang/en.xml", null, null);
             return site;
         }
 
         public T Call<T>(Func<T> work)
         {
             return work();
+        }
+
+        public T Call<TArg, T>(Func<TArg, T> work, TArg arg)
+        {
+            return work(arg);
+        }
+
+        public void Stop()
+        {
+            HostingEnvironment.InitiateShutdown();
         }
     }
 
