@@ -322,7 +322,7 @@ namespace Dorvatix.WebParts.Providers.Tests
         [Fact]
         public void EditControlShowsMissingTypesAndTheParseError()
         {
-            Site.Call(Publish, new[] { "1", SeedLayout().Replace("type=\"Example.TextPart\"", "type=\"Example.Gone\"").Replace("controltype=\"Example.TextPart\"", "controltype=\"Example.Gone\"") });
+            Site.Call(Publish, new[] { "1", SeedLayout().Replace(" type=\"Example.TextPart\"", " type=\"Example.Gone\"") });
             Site.Call(Publish, new[] { "6", "<pagedatapersonalizationprovider version=\"1.7.1971.0\"><webpartmanager>" });
             var editor = new Browser(Site, "editor");
 
