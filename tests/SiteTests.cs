@@ -270,7 +270,7 @@ namespace Dorvatix.WebParts.Providers.Tests
             var editor = new Browser(Site, "editor");
             editor.Get("/Templates/WebPartsPage.aspx?id=1");
 
-            Assert.Contains("Versions (0)", editor.Html.Replace("Versions<", "Versions (0)<"));
+            Assert.Contains(">Versions<ul>", editor.Html);
             Assert.Contains("Previously published", editor.Html);
             Assert.Contains("Checked out", editor.Html);
             Assert.Contains("<i title='A newer version of this page exists!", editor.MenuItem("menu_webPartsEditView"));
