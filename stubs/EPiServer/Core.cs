@@ -89,10 +89,7 @@ namespace EPiServer.Core
     public enum PageShortcutType
     {
         Normal,
-        Shortcut,
-        External,
-        Inactive,
-        FetchData
+        External
     }
 
     public class LanguageSelector
@@ -205,11 +202,9 @@ namespace EPiServer.DataAccess
 {
     public enum SaveAction
     {
-        None = 0,
         Save = 1,
         CheckIn = 2,
         Publish = 3,
-        Reject = 4,
         ForceNewVersion = 0x80
     }
 }

@@ -13,15 +13,9 @@ namespace EPiServer.Core
 {
     public enum PropertyDataType
     {
-        Number,
-        FloatNumber,
-        PageType,
         PageReference,
-        Date,
         String,
-        LongString,
-        Category,
-        LinkCollection
+        LongString
     }
 
     [Serializable]
@@ -138,8 +132,7 @@ namespace EPiServer.Editor
     [Flags]
     public enum EditorToolOption
     {
-        None = 0,
-        All = -1
+        None = 0
     }
 }
 
@@ -147,12 +140,10 @@ namespace EPiServer.DataAbstraction
 {
     public enum VersionStatus
     {
-        NotCreated,
         CheckedOut,
         CheckedIn,
         Published,
-        PreviouslyPublished,
-        Rejected
+        PreviouslyPublished
     }
 
     public class PageVersion
