@@ -159,19 +159,24 @@ namespace EPiServer.Core
     public class LanguageManager
     {
         private static readonly LanguageManager _instance = new LanguageManager();
+        private readonly Lazy<System.Xml.XmlDocument[]> _files = new Lazy<System.Xml.XmlDocument[]>(() =>
+            System.IO.Directory.GetFiles(System.Web.Hosting.HostingEnvironment.MapPath("~/lang"), "*.xml").Select(file =>
+            {
+                var doc = new System.Xml.XmlDocument();
+                doc.Load(file);
+                return doc;
+            }).ToArray());
 
         public static LanguageManager Instance
         {
             get { return _instance; }
         }
 
-        /// <summary>Looks the key up in the site's ~/lang/*.xml files for the language.</summary>
+        /// <summary>Looks the key up in the site's ~/lang/*.xml files (read once) for the language.</summary>
         public string TranslateFallback(string key, string fallback, string language)
         {
-            foreach (string file in System.IO.Directory.GetFiles(System.Web.Hosting.HostingEnvironment.MapPath("~/lang"), "*.xml"))
+            foreach (System.Xml.XmlDocument doc in _files.Value)
             {
-                var doc = new System.Xml.XmlDocument();
-                doc.Load(file);
                 var node = doc.SelectSingleNode("/languages/language[@id='" + language + "']" + key);
                 if (node != null)
                 {
@@ -274,7 +279,6 @@ namespace EPiServer
                     }
                     result.Property[definition.Name].IsLanguageSpecific = definition.LanguageSpecific;
                 }
-                result.Property.RemoveAll(property => property.Name == "PageLinkUrl");
                 result.Property.Add(new PropertyString { Name = "PageLinkUrl", Value = found.LinkType == PageShortcutType.External ? found.ExternalUrl : "~/link/" + found.Guid.ToString("N") + ".aspx" });
                 return result;
             }
@@ -288,12 +292,9 @@ namespace EPiServer
                 PageData version = page.CreateWritableClone();
                 version.Property.RemoveAll(property => property.Name == "PageLinkUrl");
                 version.PageLink = new PageReference(page.PageLink.ID, _nextWorkId++);
-                if (version.Guid == Guid.Empty)
-                {
-                    version.Guid = Guid.NewGuid();
-                }
                 var status = VersionStatus.CheckedOut;
-                if ((action & (SaveAction)0x7F) == SaveAction.Publish)
+                SaveAction kind = action & ~SaveAction.ForceNewVersion;
+                if (kind == SaveAction.Publish)
                 {
                     foreach (PageData published in _versions.Where(p => p.PageLink.ID == page.PageLink.ID && p.LanguageBranch == page.LanguageBranch && _status[p].Status == VersionStatus.Published))
                     {
@@ -301,7 +302,7 @@ namespace EPiServer
                     }
                     status = VersionStatus.Published;
                 }
-                else if ((action & (SaveAction)0x7F) == SaveAction.CheckIn)
+                else if (kind == SaveAction.CheckIn)
                 {
                     status = VersionStatus.CheckedIn;
                 }

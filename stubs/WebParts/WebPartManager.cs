@@ -66,7 +66,6 @@ namespace System.Web.UI.WebControls.WebParts
 
         protected override void Render(HtmlTextWriter writer)
         {
-            var manager = WebPartManager.GetCurrentWebPartManager(Page);
             writer.Write("<div class=\"webpartzone\" id=\"{0}\">", ID);
             foreach (WebPart part in WebParts)
             {
@@ -95,12 +94,10 @@ namespace System.Web.UI.WebControls.WebParts
         public static readonly WebPartUserCapability ModifyStateUserCapability = new WebPartUserCapability("modifyState");
         public static readonly WebPartUserCapability EnterSharedScopeUserCapability = new WebPartUserCapability("enterSharedScope");
 
-        private readonly WebPartManager _owner;
         private IDictionary _userCapabilities;
 
-        public WebPartPersonalization(WebPartManager owner)
+        public WebPartPersonalization()
         {
-            _owner = owner;
             InitialScope = PersonalizationScope.User;
         }
 
@@ -223,16 +220,11 @@ namespace System.Web.UI.WebControls.WebParts
         private readonly Dictionary<WebPart, PartState> _states = new Dictionary<WebPart, PartState>();
         private readonly WebPartDisplayModeCollection _displayModes = new WebPartDisplayModeCollection { BrowseDisplayMode, DesignDisplayMode, EditDisplayMode, CatalogDisplayMode };
         private WebPartDisplayMode _displayMode = BrowseDisplayMode;
-        private WebPartPersonalization _personalization;
+        private readonly WebPartPersonalization _personalization = new WebPartPersonalization();
         private byte[] _sharedBlob;
         private byte[] _userBlob;
         private bool _dirty;
         private bool _reset;
-
-        public WebPartManager()
-        {
-            _personalization = new WebPartPersonalization(this);
-        }
 
         [PersistenceMode(PersistenceMode.InnerProperty), DesignerSerializationVisibility(DesignerSerializationVisibility.Content)]
         public WebPartPersonalization Personalization
@@ -368,7 +360,8 @@ namespace System.Web.UI.WebControls.WebParts
 
             var wpm = state[BlobPersonalizationState.WebPartManagerPersonalizationID] as BlobPersonalizationState.PersonalizationInfo;
             PersonalizationDictionary custom = wpm == null ? null : wpm._customProperties;
-            var dynamicParts = custom == null || custom["DynamicWebParts" + scope] == null ? new object[0] : (object[])custom["DynamicWebParts" + scope].Value;
+            Func<string, object[]> entry = name => custom == null || custom[name + scope] == null ? new object[0] : (object[])custom[name + scope].Value;
+            var dynamicParts = entry("DynamicWebParts");
             for (int i = 0; i < dynamicParts.Length; i += 4)
             {
                 string id = (string)dynamicParts[i];
@@ -383,23 +376,24 @@ namespace System.Web.UI.WebControls.WebParts
                 Register(part, null, 0, false);
             }
 
-            var placements = custom == null || custom["WebPartState" + scope] == null ? new object[0] : (object[])custom["WebPartState" + scope].Value;
+            var placements = entry("WebPartState");
+            List<WebPartZoneBase> zones = Zones;
             for (int i = 0; i < placements.Length; i += 4)
             {
                 WebPart part = WebParts[(string)placements[i]];
                 if (part != null)
                 {
                     PartState partState = _states[part];
-                    partState.Zone = Zones.Find(zone => zone.ID == (string)placements[i + 1]);
+                    partState.Zone = zones.Find(zone => zone.ID == (string)placements[i + 1]);
                     partState.ZoneIndex = (int)placements[i + 2];
                     partState.IsClosed = (bool)placements[i + 3];
                 }
             }
 
-            foreach (DictionaryEntry entry in state)
+            foreach (DictionaryEntry partEntry in state)
             {
-                var info = entry.Value as BlobPersonalizationState.PersonalizationInfo;
-                WebPart part = WebParts[(string)entry.Key];
+                var info = partEntry.Value as BlobPersonalizationState.PersonalizationInfo;
+                WebPart part = WebParts[(string)partEntry.Key];
                 if (part == null || info == null || info._properties == null)
                 {
                     continue;
