@@ -40,13 +40,22 @@ namespace Dorvatix.WebParts.Providers.Tests
                 page.Append(added);
                 string appended = page.CreateXml().InnerXml;
                 page.Remove(added);
-                return new[] { appended, page.Equals(Seed(xml)).ToString(), new BlobPersonalizationStateHelper(page.SerializeData()).Equals(Seed(xml)).ToString() };
+                BlobPersonalizationStateHelper staticOnly = Seed(System.Text.RegularExpressions.Regex.Replace(xml, "<dynamicwebpartsshared.*</dynamicwebpartsshared>", "").Replace("isstatic=\"False\"", "isstatic=\"True\""));
+                staticOnly.Append(added);
+                InRequest("editor");
+                var userControl = new BlobPersonalizationStateHelper((byte[])null);
+                userControl.AddWebPart(new LinkPart { Body = new PropertyXhtmlString("<p>text</p>") }, "~/Gone.ascx", "Left", 0);
+                InRequest(null);
+                return new[] { appended, page.Equals(Seed(xml)).ToString(), new BlobPersonalizationStateHelper(page.SerializeData()).Equals(Seed(xml)).ToString(),
+                    staticOnly.CreateXml().SelectNodes("//dynamicwebpart").Count.ToString(), userControl.CreateXml().SelectSingleNode("//dynamicwebpart").Attributes["path"].Value };
             }, SeedLayout());
 
             Assert.Matches("<webpartstate id=\"wp[0-9]+\" zoneid=\"Left\" zoneindex=\"1\" isclosed=\"False\" />", result[0]);
             Assert.Contains("<property name=\"Target\" internaltype=\"PermanentLink\"><a href=\"~/Templates/WebPartsPage.aspx?id=3\"></a></property>", result[0]);
             Assert.Equal("True", result[1]);
             Assert.Equal("True", result[2]);
+            Assert.Equal("1", result[3]);
+            Assert.Equal("~/Gone.ascx", result[4]);
         }
 
         [Fact]
@@ -91,14 +100,17 @@ namespace Dorvatix.WebParts.Providers.Tests
         {
             string[] result = Site.Call(xml =>
             {
-                BlobPersonalizationStateHelper helper = Seed(xml);
-                return new[] { Property(helper, "wp200", "Target").ToString(), (string)Property(helper, "wp200", "More"), helper.VersionInfo.ToString(), helper.CreateXml().InnerXml };
+                BlobPersonalizationStateHelper helper = Seed(xml.Replace("<property name=\"Text\"", "<property name=\"Width\" value=\"200px\" /><property name=\"Text\""));
+                return new[] { Property(helper, "wp200", "Target").ToString(), (string)Property(helper, "wp200", "More"), helper.VersionInfo.ToString(), helper.CreateXml().InnerXml,
+                    Convert.ToString(Property(helper, "wp100", "Width")), helper.CreateXml(System.Web.UI.WebControls.WebParts.PersonalizationScope.User).SelectSingleNode("//webpartstateshared").OuterXml };
             }, SeedLayout());
 
             Assert.Equal("2", result[0]);
             Assert.Equal("http://www.example.com/?a=1&b=2", result[1]);
             Assert.Equal("1.7.1971.0", result[2]);
             Assert.Contains("<property name=\"Code\" value=\"internal-42\" />", result[3]);
+            Assert.Equal("200px", result[4]);
+            Assert.Equal("<webpartstateshared issensitive=\"False\" scope=\"User\" />", result[5]);
         }
 
         [Fact]
@@ -128,7 +140,7 @@ namespace Dorvatix.WebParts.Providers.Tests
         }
 
         [Fact]
-        public void EqualsComparesLayoutsAndRemoveOfMissingPartFails()
+        public void EqualsComparesLayoutsAndRemoveSkipsMissingParts()
         {
             string[] result = Site.Call(xml =>
             {
@@ -136,20 +148,13 @@ namespace Dorvatix.WebParts.Providers.Tests
                 BlobPersonalizationStateHelper moved = Seed(xml.Replace("zoneid=\"Left\"", "zoneid=\"Right\""));
                 var other = new BlobPersonalizationStateHelper((byte[])null);
                 other.AddWebPart(new TextPart(), "Left", 0);
-                string removal;
-                try
-                {
-                    page.Remove(other);
-                    removal = "removed";
-                }
-                catch (Exception exception)
-                {
-                    removal = exception.GetType().Name;
-                }
-                return new[] { page.Equals(moved).ToString(), page.Equals("text").ToString(), removal, page.Equals(Seed(xml)).ToString() };
+                page.Remove(other);
+                var empty = new BlobPersonalizationStateHelper((byte[])null);
+                empty.Remove(other);
+                return new[] { page.Equals(moved).ToString(), page.Equals("text").ToString(), page.Equals(Seed(xml)).ToString(), empty.CreateXml().SelectNodes("//webpart").Count.ToString() };
             }, SeedLayout());
 
-            Assert.Equal(new[] { "False", "False", "NullReferenceException", "True" }, result);
+            Assert.Equal(new[] { "False", "False", "True", "0" }, result);
         }
 
         private class TypedPage : PageData, IHaveWebPartState

@@ -37,6 +37,15 @@ namespace Dorvatix.WebParts.Providers.Tests
             return DataFactory.Instance.Save(page, SaveAction.Publish);
         }
 
+        /// <summary>Gives code run inside the site a request signed in as the user; null ends it.</summary>
+        protected static void InRequest(string user)
+        {
+            System.Web.HttpContext.Current = user == null ? null : new System.Web.HttpContext(new System.Web.HttpRequest("", "http://127.0.0.1/", ""), new System.Web.HttpResponse(System.IO.TextWriter.Null))
+            {
+                User = new System.Security.Principal.GenericPrincipal(new System.Security.Principal.GenericIdentity(user), new string[0]),
+            };
+        }
+
         protected static string SeedLayout()
         {
             return System.IO.File.ReadAllText(System.IO.Path.Combine(Site.ExampleDirectory, "App_Data", "layout.xml"));

@@ -384,13 +384,12 @@ namespace Dorvatix.WebParts.Providers.WebControls.WebParts
                             if (pi.PropertyType.IsEnum)
                             {
                                 val_o = Enum.Parse(pi.PropertyType, val);
-                                continue;
                             }
                             else
                             {
                                 // Non-PropertyData values are converted with the type's public
-                                // static Parse, if it has one. Otherwise the raw string is stored.
-                                MethodInfo m = pi.PropertyType.GetMethod("Parse", BindingFlags.Static | BindingFlags.Public);
+                                // static Parse(string), if it has one. Otherwise the raw string is stored.
+                                MethodInfo m = pi.PropertyType.GetMethod("Parse", BindingFlags.Static | BindingFlags.Public, null, new[] { typeof(string) }, null);
                                 val_o = m == null ? (object)val : m.Invoke(val_o, new object[] { val });
                             }
 
@@ -406,7 +405,7 @@ namespace Dorvatix.WebParts.Providers.WebControls.WebParts
                     {
                         // Any single property that fails is logged and skipped, so one bad value
                         // does not drop the whole part.
-                        string msg = string.Format("Error reconstructing property:{0}.{1} - {2}", partType.FullName, key, ex.Message);
+                        string msg = string.Format("Error reconstructing property:{0}.{1} - {2}", partType == null ? webPartNode.AttributeValue("controltype") : partType.FullName, key, ex.Message);
                         _log.Error(msg, ex);
                         continue; // silently continue
                     }
@@ -448,7 +447,9 @@ namespace Dorvatix.WebParts.Providers.WebControls.WebParts
                 XmlExtentions.WpmCustomProperties stateKey = scope.Equals(PersonalizationScope.Shared) ? XmlExtentions.WpmCustomProperties.WebPartStateShared : XmlExtentions.WpmCustomProperties.WebPartStateUser;
                 XmlExtentions.WpmCustomProperties dynamicWebPartsKey = scope.Equals(PersonalizationScope.Shared) ? XmlExtentions.WpmCustomProperties.DynamicWebPartsShared : XmlExtentions.WpmCustomProperties.DynamicWebPartsUser;
 
-                PersonalizationEntry stateData = wpm.CustomProperties[stateKey.ToString()];
+                // A scope with no entry, such as the user scope of a rebuilt state, is written as
+                // an empty one.
+                PersonalizationEntry stateData = wpm.CustomProperties[stateKey.ToString()] ?? new PersonalizationEntry(new object[0], scope, false);
                 PersonalizationEntry dynamicWebPartsData = wpm.CustomProperties[dynamicWebPartsKey.ToString()];
 
                 // Any custom property of the manager other than the four known keys throws, rather
@@ -500,7 +501,7 @@ namespace Dorvatix.WebParts.Providers.WebControls.WebParts
                 {
                     XmlNode webpartstatesdynamic = customproperties.AppendChild(doc.CreateElement(XmlExtentions.WpmCustomProperties.DynamicWebPartsShared.ToString().ToLower()));
                     webpartstatesdynamic.AppendAttribute("issensitive", dynamicWebPartsData.IsSensitive);
-                    webpartstatesdynamic.AppendAttribute("scope", stateData.Scope);
+                    webpartstatesdynamic.AppendAttribute("scope", dynamicWebPartsData.Scope);
                     if (dynamicWebPartsData != null)
                     {
                         valueList = dynamicWebPartsData.Value as object[];
@@ -600,7 +601,7 @@ namespace Dorvatix.WebParts.Providers.WebControls.WebParts
             {
                 Type wpType = GetWebPartType(dynamicWebPart);
 
-                PropertyInfo pi = wpType.GetProperty(key);
+                PropertyInfo pi = wpType == null ? null : wpType.GetProperty(key);
                 if (pi != null)
                 {
                     object[] searchableAttributes = pi.GetCustomAttributes(typeof(SearchableAttribute), true);
@@ -753,10 +754,12 @@ namespace Dorvatix.WebParts.Providers.WebControls.WebParts
 
             #region dynamicwebpartshared merge
             XmlNode dynamicwebpartshared = docTarget.SelectSingleNode("//webpartmanager/customproperties/dynamicwebpartsshared");
+            // A target with only static parts takes over the source's section, without its records.
+            XmlNode sourceDynamicwebpartshared = docSource.SelectSingleNode("//webpartmanager/customproperties/dynamicwebpartsshared");
+            if (dynamicwebpartshared == null && sourceDynamicwebpartshared != null)
+                dynamicwebpartshared = webpartstateshared.ParentNode.AppendChild(docTarget.ImportNode(sourceDynamicwebpartshared, false));
             foreach (XmlNode dynamicwebpart in docSource.SelectNodes("//webpartmanager/customproperties/dynamicwebpartsshared/dynamicwebpart"))
             {
-                // If the target has no dynamicwebpartsshared section, a NullReferenceException is
-                // thrown when the source has dynamic parts.
                 dynamicwebpartshared.AppendChild(docTarget.ImportNode(dynamicwebpart, true));
             }
             #endregion

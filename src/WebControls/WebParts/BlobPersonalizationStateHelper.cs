@@ -86,17 +86,14 @@ namespace Dorvatix.WebParts.Providers.WebControls.WebParts
             var nodeWebPartState = doc.SelectSingleNode(
                 "//webpartmanager/customproperties/webpartstateshared");
             // When this state has no shared webpart state element, for instance because it was
-            // empty and CreateXml returned only a root, the other blob's dictionary is adopted as
-            // it is and nothing is removed.
+            // empty and CreateXml returned only a root, there is nothing to remove.
             if (nodeWebPartState == null)
             {
-                _state = datablob._state;
                 return;
             }
 
-            // Each zone placement record listed in the other blob is deleted here by matching id.
-            // Every id it lists is expected to exist in this document, because the found node is
-            // removed directly.
+            // Each zone placement record listed in the other blob is deleted here by matching id;
+            // ids that are not in this document are skipped.
             foreach (
                 XmlNode removeNode in
                     datablobDoc.SelectNodes(
@@ -105,7 +102,8 @@ namespace Dorvatix.WebParts.Providers.WebControls.WebParts
                 var nodeToErase =
                     doc.SelectSingleNode(
                         string.Format("//webpartstate [@id='{0}']", removeNode.Attributes["id"].Value));
-                nodeToErase.ParentNode.RemoveChild(nodeToErase);
+                if (nodeToErase != null)
+                    nodeToErase.ParentNode.RemoveChild(nodeToErase);
             }
 
             // remove webpart state data
@@ -122,7 +120,8 @@ namespace Dorvatix.WebParts.Providers.WebControls.WebParts
                 var nodeToErase =
                     doc.SelectSingleNode(
                         string.Format("//dynamicwebpart [@id='{0}']", removeNode.Attributes["id"].Value));
-                nodeToErase.ParentNode.RemoveChild(nodeToErase);
+                if (nodeToErase != null)
+                    nodeToErase.ParentNode.RemoveChild(nodeToErase);
             }
 
             var nodeWebParts = doc.SelectSingleNode("//webparts");
@@ -138,7 +137,8 @@ namespace Dorvatix.WebParts.Providers.WebControls.WebParts
                     doc.SelectSingleNode(
                         string.Format("//webpart [@controlid='{0}']",
                                       removeNode.Attributes["controlid"].Value));
-                nodeToErase.ParentNode.RemoveChild(nodeToErase);
+                if (nodeToErase != null)
+                    nodeToErase.ParentNode.RemoveChild(nodeToErase);
             }
 
             // Rebuilding from the edited XML is what commits the removals; until this point _state
@@ -186,6 +186,12 @@ namespace Dorvatix.WebParts.Providers.WebControls.WebParts
             // Append webpart state data
             var nodeWebPartsShared = doc.SelectSingleNode(
                 "//webpartmanager/customproperties/dynamicwebpartsshared");
+            // A state with only static parts has no type record element; the other blob's one is
+            // taken over with its attributes but without its records, which the loop appends.
+            var datablobWebPartsShared = datablobDoc.SelectSingleNode(
+                "//webpartmanager/customproperties/dynamicwebpartsshared");
+            if (nodeWebPartsShared == null && datablobWebPartsShared != null)
+                nodeWebPartsShared = nodeWebPartState.ParentNode.AppendChild(doc.ImportNode(datablobWebPartsShared, false));
             foreach (
                 XmlNode appendNode in datablobDoc.SelectNodes(
                     "//webpartmanager/customproperties/dynamicwebpartsshared/dynamicwebpart"))
@@ -728,15 +734,15 @@ namespace Dorvatix.WebParts.Providers.WebControls.WebParts
                             // else supports enum, objects and primitive values
                             object propvalue = null;
                             // Enums are parsed by name. Other types are passed to a public static
-                            // Parse method found by name, and when there is none the raw text is
-                            // kept, as for string properties.
+                            // Parse(string) method, and when there is none the raw text is kept, as
+                            // for string properties.
                             if (pi.PropertyType.IsEnum)
                             {
                                 propvalue = Enum.Parse(pi.PropertyType, valString);
                             }
                             else
                             {
-                                var dm = pi.PropertyType.GetMethod("Parse", (BindingFlags.Static | BindingFlags.Public));
+                                var dm = pi.PropertyType.GetMethod("Parse", (BindingFlags.Static | BindingFlags.Public), null, new[] { typeof(string) }, null);
                                 propvalue = dm != null ? dm.Invoke(propvalue, new object[] { valString }) : valString;
                             }
                             if (propvalue != null)
@@ -755,7 +761,7 @@ namespace Dorvatix.WebParts.Providers.WebControls.WebParts
                     {
                         // The message names the part type and the property. The exception is
                         // logged and not rethrown.
-                        var assert = string.Format("Error reconstructing property:{0}.{1} - {2}", type.FullName,
+                        var assert = string.Format("Error reconstructing property:{0}.{1} - {2}", type == null ? partEntry.AttributeValue("controltype") : type.FullName,
                                                    partEntryProperty.AttributeValue("name"), exception.Message);
                         _log.Error(assert, exception);
                     }
@@ -833,7 +839,9 @@ namespace Dorvatix.WebParts.Providers.WebControls.WebParts
                                ? XmlExtentions.WpmCustomProperties.DynamicWebPartsShared
                                : XmlExtentions.WpmCustomProperties.DynamicWebPartsUser;
 
-                var nodeEntry = state.CustomProperties[key.ToString()];
+                // A scope with no entry, such as the user scope of a rebuilt state, is written as
+                // an empty one.
+                var nodeEntry = state.CustomProperties[key.ToString()] ?? new PersonalizationEntry(new object[0], scope, false);
                 var nodeEntry2 = state.CustomProperties[key2.ToString()];
 
                 // Only webpart states and dynamic webparts of both scopes are supported. Other
@@ -889,7 +897,7 @@ namespace Dorvatix.WebParts.Providers.WebControls.WebParts
                     // CreatePersonalizationState builds no type cache.
                     webPartStateNode = propEntry.AppendChild(doc.CreateElement(XmlExtentions.WpmCustomProperties.DynamicWebPartsShared.ToString().ToLower()));
                     webPartStateNode.AppendAttribute("issensitive", nodeEntry2.IsSensitive);
-                    webPartStateNode.AppendAttribute("scope", nodeEntry.Scope);
+                    webPartStateNode.AppendAttribute("scope", nodeEntry2.Scope);
 
                     if (nodeEntry2 != null)
                     {
@@ -1016,12 +1024,13 @@ namespace Dorvatix.WebParts.Providers.WebControls.WebParts
                 string.Format("//webpartmanager/customproperties/dynamicwebpartsshared/dynamicwebpart[@id='{0}']",
                               partId));
             // The Searchable check needs the part's type record, found by part id in the same
-            // document. Parts without such a record skip the check.
+            // document. Parts without such a record, or whose record resolves to no type, skip
+            // the check.
             if(nodeDynamicWebpart != null)
             {
                 var type = GetWebPartType(nodeDynamicWebpart);
 
-                var propertyInfo = type.GetProperty(key);
+                var propertyInfo = type == null ? null : type.GetProperty(key);
                 if (propertyInfo != null)
                 {
                     object[] attributes = propertyInfo.GetCustomAttributes(typeof(SearchableAttribute), true);

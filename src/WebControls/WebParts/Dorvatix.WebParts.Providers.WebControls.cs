@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Web.UI.WebControls.WebParts;
 using System.Collections;
 using System.Reflection;
@@ -352,16 +353,16 @@ namespace Dorvatix.WebParts.Providers.WebControls.WebParts
 				wpmNode.RemoveAttribute("controltype");
 
 			//clean up some unnecessary property nodes.
-			foreach (XmlNode node in xml.SelectNodes("//webparts/webpart/property[@name='IsSaved']"))
+			foreach (XmlNode node in xml.SelectNodes("//webparts/webpart/property[@name='IsSaved']").Cast<XmlNode>().ToList())
 				node.ParentNode.RemoveChild(node);
-			foreach (XmlNode node in xml.SelectNodes("//webparts/webpart/property[@name='IsLegacyPart']"))
+			foreach (XmlNode node in xml.SelectNodes("//webparts/webpart/property[@name='IsLegacyPart']").Cast<XmlNode>().ToList())
 				node.ParentNode.RemoveChild(node);
 			// ChromeState Normal is dropped while other chrome states are kept.
-			foreach (XmlNode node in xml.SelectNodes("//webparts/webpart/property[@name='ChromeState' and @value='Normal']"))
+			foreach (XmlNode node in xml.SelectNodes("//webparts/webpart/property[@name='ChromeState' and @value='Normal']").Cast<XmlNode>().ToList())
 				node.ParentNode.RemoveChild(node);
 
 			//fourth step, eliminate the empty webpart nodes
-			foreach (XmlNode node in xml.SelectNodes("//webparts/webpart"))
+			foreach (XmlNode node in xml.SelectNodes("//webparts/webpart").Cast<XmlNode>().ToList())
 			{
 				if (node.ChildNodes.Count <= 0)
 					node.ParentNode.RemoveChild(node);
