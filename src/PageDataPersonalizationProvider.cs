@@ -233,8 +233,8 @@ namespace Dorvatix.WebParts.Providers
         private void Page_Load(object sender, EventArgs e)
         {
             EnsureModifyStateCapabilityForAnonymousUser(sender as Page);
-            // Detaches the handler after one run, so it does not fire again for the same manager.
-            WebPartManager.GetCurrentWebPartManager(sender as Page).Load -= Page_Load;
+            // Detaches the handler after one run, so it does not fire again for the same page.
+            (sender as Page).Load -= Page_Load;
         }
 
         private void Page_LoadComplete(object sender, EventArgs e)
@@ -329,12 +329,12 @@ namespace Dorvatix.WebParts.Providers
             try
             {
                 PageData pd = page.CurrentPage;
-                // The && binds before ?:, so without shared-scope rights the Administer check is
-                // still used rather than returning false.
+                // Without shared-scope rights the answer is false; with them the setting picks
+                // Publish or Administer access.
                 return webPartManager.Personalization.CanEnterSharedScope &&
-                    WebPartsProvidersSettings.Instance.EnableWithPublishAccess ? 
+                    (WebPartsProvidersSettings.Instance.EnableWithPublishAccess ? 
                     pd.ACL.QueryDistinctAccess(AccessLevel.Publish) :
-                    pd.ACL.QueryDistinctAccess(AccessLevel.Administer);
+                    pd.ACL.QueryDistinctAccess(AccessLevel.Administer));
             }
             catch
             {

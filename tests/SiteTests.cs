@@ -274,7 +274,13 @@ namespace Dorvatix.WebParts.Providers.Tests
         public void EditModeMenuListsVersionsWarnsOfNewerOneAndHasEditModeField()
         {
             Site.Call(Publish, new[] { "1", SeedLayout() });
-            Site.Call(() => DataFactory.Instance.Save(DataFactory.Instance.GetPage(new PageReference(1)).CreateWritableClone(), SaveAction.Save));
+            Site.Call(() =>
+            {
+                InRequest("O'Brien <b>");
+                PageReference saved = DataFactory.Instance.Save(DataFactory.Instance.GetPage(new PageReference(1)).CreateWritableClone(), SaveAction.Save);
+                InRequest(null);
+                return saved;
+            });
 
             var editor = new Browser(Site, "editor");
             editor.Get("/Templates/WebPartsPage.aspx?id=1");
@@ -282,6 +288,7 @@ namespace Dorvatix.WebParts.Providers.Tests
             Assert.Contains(">Versions<ul>", editor.Html);
             Assert.Contains("Previously published", editor.Html);
             Assert.Contains("Checked out", editor.Html);
+            Assert.Contains(":O&#39;Brien &lt;b>' style=", editor.Html);
             Assert.Contains("<i title='A newer version of this page exists!", editor.MenuItem("menu_webPartsEditView"));
             Assert.Contains("data-script=\"if(confirm(", editor.MenuItem("menu_webPartsEditView"));
             Assert.Contains("name=\"_isEditMode\"", editor.Html);
@@ -331,12 +338,15 @@ namespace Dorvatix.WebParts.Providers.Tests
         [Fact]
         public void EditControlShowsMissingTypesAndTheParseError()
         {
-            Site.Call(Publish, new[] { "1", SeedLayout().Replace(" type=\"Example.TextPart\"", " type=\"Example.Gone\"") });
+            Site.Call(Publish, new[] { "1", SeedLayout().Replace(" type=\"Example.TextPart\"", " type=\"Example.Gone\"").Replace("Normal\" /><property name=\"Text\"", "Bad\" /><property name=\"Text\"") });
             Site.Call(Publish, new[] { "6", "<pagedatapersonalizationprovider version=\"1.7.1971.0\"><webpartmanager>" });
             var editor = new Browser(Site, "editor");
 
             Assert.Contains("<br/>Missing:Example.Gone", editor.Get("/EditProperty.aspx?id=1"));
             Assert.Contains("<span style=\"color:#f00;\">", editor.Get("/EditProperty.aspx?id=6"));
+            editor.PostBack("", "", "save", "Save and Publish");
+            Assert.Contains("id=\"saved\"", editor.Html);
+            Assert.Equal("<pagedatapersonalizationprovider version=\"1.7.1971.0\"><webpartmanager>", Site.Call(() => Layout(6)));
         }
 
         [Fact]

@@ -31,7 +31,8 @@ namespace Dorvatix.WebParts.Providers.PlugIn
         private void PlugInSettings_SettingsChanged(object sender, EventArgs e)
         {
             // Clearing the cached instance makes the next read of Instance load the changed
-            // values.
+            // values; the discarded instance stops listening.
+            EPiServer.PlugIn.PlugInSettings.SettingsChanged -= PlugInSettings_SettingsChanged;
             _instance = null;
         }
 
@@ -40,14 +41,16 @@ namespace Dorvatix.WebParts.Providers.PlugIn
             get
             {
                 // Not locked, so concurrent first reads may each build and populate an instance;
-                // the last one assigned is kept.
-                if(_instance == null)
+                // the last one assigned is kept. It is assigned only once populated.
+                var instance = _instance;
+                if(instance == null)
                 {
-                    _instance = new WebPartsProvidersSettings();
-                    PlugInSettings.AutoPopulate(_instance);
+                    instance = new WebPartsProvidersSettings();
+                    PlugInSettings.AutoPopulate(instance);
+                    _instance = instance;
                 }
 
-                return _instance;
+                return instance;
             }
         }
 

@@ -65,7 +65,10 @@ namespace Dorvatix.WebParts.Providers.Proxy
             _controlIDAccessor.SetValue(_persInfo, controlID);
             if (controlType != null)
             {
-                _controlTypeAccessor.SetValue(_persInfo, _cachedTypes[controlType]);
+                lock (_cachedTypes)
+                {
+                    _controlTypeAccessor.SetValue(_persInfo, _cachedTypes[controlType]);
+                }
             }
             if (isStatic != null)
             {

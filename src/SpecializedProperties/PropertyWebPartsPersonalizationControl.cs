@@ -183,12 +183,15 @@ namespace Dorvatix.WebParts.Providers.SpecializedProperties
 
         /// <summary>
         /// LoadXml throws on malformed text. When the XML has no
-        /// pagedatapersonalizationprovider/webpartmanager node, the property is set to null.
+        /// pagedatapersonalizationprovider/webpartmanager node, the property is set to null. An
+        /// empty text box, left so when the stored state could not be shown, keeps the stored value.
         /// </summary>
         public override void ApplyEditChanges()
         {
             var xdoc = new XmlDocument();
             string xml = (EditControl as TextBox).Text;
+            if (string.IsNullOrEmpty(xml))
+                return;
             xdoc.LoadXml(xml);
 
             var webpartProvider = xdoc.SelectSingleNode("//pagedatapersonalizationprovider/webpartmanager");

@@ -148,9 +148,9 @@ namespace Dorvatix.WebParts.Providers.Utilities
                     url.QueryCollection.Remove("id");
                 }
 
-                var savedText = string.Format("{0}:{1}&#xD;&#xA;{0} {2}:{3}",
+                var savedText = string.Format("{0}:{1}&#xD;&#xA;{2}:{3}",
                     EPiServerUtil.TranslateFallback("/edit/editversionlist/columnheadingdatesaved", "Saved"), version.Saved.ToString(),
-                    EPiServerUtil.TranslateFallback("/edit/editversionlist/columnheadingsavedby", "Saved"), version.SavedBy);
+                    EPiServerUtil.TranslateFallback("/edit/editversionlist/columnheadingsavedby", "Saved"), HttpUtility.HtmlAttributeEncode(version.SavedBy));
 
                 var caption = string.Format("<{0} title='{1}' style='display:block;white-space:nowrap;'>{2}</{0}>", tagType, savedText, status);
                 var menuItem = new RightClickMenuItem(caption, url.ToString(), null, "true", ContextMenu.Current.ImagePath + imageFile, RightClickMode.Group);
