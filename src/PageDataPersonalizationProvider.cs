@@ -126,9 +126,9 @@ namespace Dorvatix.WebParts.Providers
             {
                 // LoadPersonalizationBlobs is protected, so it is called through reflection; ref
                 // results come back through the args array.
-                var be = FallbackProvider.GetType().GetMethod("LoadPersonalizationBlobs", BindingFlags.NonPublic | BindingFlags.Instance);
+                var loadMethod = FallbackProvider.GetType().GetMethod("LoadPersonalizationBlobs", BindingFlags.NonPublic | BindingFlags.Instance);
                 object[] args = { webPartManager, path, userName, sharedDataBlob, userDataBlob };
-                be.Invoke(FallbackProvider, args);
+                loadMethod.Invoke(FallbackProvider, args);
                 // Fallback data only fills blobs that are still null and never overrides data
                 // already found.
                 if (sharedDataBlob == null)
@@ -282,15 +282,15 @@ namespace Dorvatix.WebParts.Providers
                 return;
             }
 
-            webPartManager.Page.InitComplete += SetWmpDisplayModeOnRedirect;
+            webPartManager.Page.InitComplete += SetWpmDisplayModeOnRedirect;
         }
 
-        private void SetWmpDisplayModeOnRedirect(object sender, EventArgs e)
+        private void SetWpmDisplayModeOnRedirect(object sender, EventArgs e)
         {
             try
             {
                 Page page = sender as Page;
-                page.InitComplete -= SetWmpDisplayModeOnRedirect;
+                page.InitComplete -= SetWpmDisplayModeOnRedirect;
                 WebPartManager wpm = WebPartManager.GetCurrentWebPartManager(page);
                 // An unknown mode name, missing cookie or failure to set the mode is silently
                 // ignored by the empty catch.

@@ -44,14 +44,14 @@ namespace Dorvatix.WebParts.Providers.Legacy
 
                 // The dynamic web part list is read through a reflected field, because the
                 // framework type does not expose it publicly.
-                PersonalizationDictionary _state = wpmInfo.GetType().InvokeMember(
+                PersonalizationDictionary customProperties = wpmInfo.GetType().InvokeMember(
                     "_customProperties",
                     BindingFlags.GetField | BindingFlags.Public | BindingFlags.Instance,
                     null,
                     wpmInfo,
                     null) as PersonalizationDictionary;
-                PersonalizationEntry dynPerEntry = _state["DynamicWebPartsShared"];
-                PersonalizationEntry webPartEntry = _state["WebPartStateShared"];
+                PersonalizationEntry dynPerEntry = customProperties["DynamicWebPartsShared"];
+                PersonalizationEntry webPartEntry = customProperties["WebPartStateShared"];
                 foreach (DictionaryEntry pair in unpickledState)
                 {
                     if (pair.Key.ToString().Equals("__wpm"))

@@ -549,7 +549,7 @@ namespace Dorvatix.WebParts.Providers.WebControls.WebParts
             // Each webpart element becomes one dictionary entry keyed by its controlid. A second
             // element with the same controlid makes the Add at the end of the loop throw.
             var partEntries = doc.SelectNodes("//webparts/webpart");
-            PersonalizationInfoProxy state2;
+            PersonalizationInfoProxy partInfo;
             foreach (XmlNode partEntry in partEntries)
             {
                 // Get properties and a PersonalizationDictionary entry for a single
@@ -742,8 +742,8 @@ namespace Dorvatix.WebParts.Providers.WebControls.WebParts
                             }
                             else
                             {
-                                var dm = pi.PropertyType.GetMethod("Parse", (BindingFlags.Static | BindingFlags.Public), null, new[] { typeof(string) }, null);
-                                propvalue = dm != null ? dm.Invoke(propvalue, new object[] { valString }) : valString;
+                                var parseMethod = pi.PropertyType.GetMethod("Parse", (BindingFlags.Static | BindingFlags.Public), null, new[] { typeof(string) }, null);
+                                propvalue = parseMethod != null ? parseMethod.Invoke(propvalue, new object[] { valString }) : valString;
                             }
                             if (propvalue != null)
                             {
@@ -761,18 +761,18 @@ namespace Dorvatix.WebParts.Providers.WebControls.WebParts
                     {
                         // The message names the part type and the property. The exception is
                         // logged and not rethrown.
-                        var assert = string.Format("Error reconstructing property:{0}.{1} - {2}", type == null ? partEntry.AttributeValue("controltype") : type.FullName,
+                        var message = string.Format("Error reconstructing property:{0}.{1} - {2}", type == null ? partEntry.AttributeValue("controltype") : type.FullName,
                                                    partEntryProperty.AttributeValue("name"), exception.Message);
-                        _log.Error(assert, exception);
+                        _log.Error(message, exception);
                     }
                 }
                 // userControlPath is set only for static parts that carried controlvpath.
-                state2 =
+                partInfo =
                     new PersonalizationInfoProxy(partEntry.AttributeValue("controlid"),
                                                  partEntry.AttributeValue("controltype"),
                                                  partEntry.AttributeValue("isstatic"), userControlPath, null, props);
                 dictionary.Add(partEntry.AttributeValue("controlid"),
-                               state2.ReflectedObject);
+                               partInfo.ReflectedObject);
             }
             return dictionary;
         }
@@ -835,14 +835,14 @@ namespace Dorvatix.WebParts.Providers.WebControls.WebParts
                 // The scope only picks which custom property entries are read. The elements are
                 // always named after the shared keys, which is what CreatePersonalizationState
                 // looks for.
-                var key2 = scope.Equals(PersonalizationScope.Shared)
+                var dynamicKey = scope.Equals(PersonalizationScope.Shared)
                                ? XmlExtentions.WpmCustomProperties.DynamicWebPartsShared
                                : XmlExtentions.WpmCustomProperties.DynamicWebPartsUser;
 
                 // A scope with no entry, such as the user scope of a rebuilt state, is written as
                 // an empty one.
                 var nodeEntry = state.CustomProperties[key.ToString()] ?? new PersonalizationEntry(new object[0], scope, false);
-                var nodeEntry2 = state.CustomProperties[key2.ToString()];
+                var dynamicEntry = state.CustomProperties[dynamicKey.ToString()];
 
                 // Only webpart states and dynamic webparts of both scopes are supported. Other
                 // webpartmanager states such as HelpMode, DisplayMode, ExportMode, ConnectMode
@@ -891,17 +891,17 @@ namespace Dorvatix.WebParts.Providers.WebControls.WebParts
                 }
 
                 // provide typecache, e.g. dynamic webpart state. Will not be persisted if webpartstates are all empty
-                if (nodeEntry2 != null)
+                if (dynamicEntry != null)
                 {
                     // Written only when the chosen scope has a dynamic parts entry; without it
                     // CreatePersonalizationState builds no type cache.
                     webPartStateNode = propEntry.AppendChild(doc.CreateElement(XmlExtentions.WpmCustomProperties.DynamicWebPartsShared.ToString().ToLower()));
-                    webPartStateNode.AppendAttribute("issensitive", nodeEntry2.IsSensitive);
-                    webPartStateNode.AppendAttribute("scope", nodeEntry2.Scope);
+                    webPartStateNode.AppendAttribute("issensitive", dynamicEntry.IsSensitive);
+                    webPartStateNode.AppendAttribute("scope", dynamicEntry.Scope);
 
-                    if (nodeEntry2 != null)
+                    if (dynamicEntry != null)
                     {
-                        var webParts = nodeEntry2.Value as object[];
+                        var webParts = dynamicEntry.Value as object[];
 
                         for (var i = 0; i < webParts.Length; i += 4)
                         {

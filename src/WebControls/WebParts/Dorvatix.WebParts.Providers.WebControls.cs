@@ -22,7 +22,7 @@ using Dorvatix.WebParts.Providers.SpecializedProperties;
 namespace Dorvatix.WebParts.Providers.WebControls.WebParts
 {
 	//utility class
-	internal static class IDictionaryExctentionMethods
+	internal static class IDictionaryExtensionMethods
 	{
 		/// <summary>
 		/// Keys are copied into a new list, so the dictionary can be changed while iterating over
