@@ -295,7 +295,7 @@ namespace Dorvatix.WebParts.Providers
                 // An unknown mode name, missing cookie or failure to set the mode is silently
                 // ignored by the empty catch.
                 WebPartDisplayMode mode = wpm.DisplayModes[page.Request.Cookies[CookieDisplayModeName].Value];
-                WebPartManager.GetCurrentWebPartManager(page).DisplayMode = mode;
+                wpm.DisplayMode = mode;
                 // Expiring the cookie makes the restored mode apply to only one reload.
                 page.Response.Cookies[CookieDisplayModeName].Expires = DateTime.Now.AddDays(-1);
             }
@@ -365,7 +365,7 @@ namespace Dorvatix.WebParts.Providers
                 }
             }
 
-            persistentPath.Append(((PageBase)webPartManager.Page).CurrentPage.PageLink.ID.ToString());
+            persistentPath.Append(page.CurrentPage.PageLink.ID.ToString());
 
             if (WebPartsProvidersSettings.Instance.IncludeLanguageBranchInPath)
             {

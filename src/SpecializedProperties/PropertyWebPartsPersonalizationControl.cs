@@ -86,7 +86,7 @@ namespace Dorvatix.WebParts.Providers.SpecializedProperties
             bool isXmlEditMode = Page.Request.Url.AbsolutePath.EndsWith("PropertyChangeEditor.aspx");
 
             var byteStream = new MemoryStream();
-            xml.Save((Stream)byteStream);
+            xml.Save(byteStream);
             string text = Encoding.UTF8.GetString(byteStream.ToArray());
             // Encoding comes before the space and line-break swaps, so the added entities and br
             // tags are not escaped again.

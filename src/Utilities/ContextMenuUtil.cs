@@ -113,7 +113,7 @@ namespace Dorvatix.WebParts.Providers.Utilities
             var versionMenuItem = ContextMenu.Current.CreateMenuItem(EPiServerUtil.Translate("/edit/editpanel/tabversionlist/displayname"), null, null, "true", "", RightClickMode.Group);
             versionMenuItem.SubMenu = new RightClickMenu();
             ContextMenu.Current.Menu.Items.Add(VERSIONS_CONTEXT_MENU_ROOT, versionMenuItem);
-            UrlBuilder url = new UrlBuilder((page as Page).Request.RawUrl);
+            UrlBuilder url = new UrlBuilder(page.Request.RawUrl);
 
             var versionCount = 0;
             var unpublishedVersionCount = 0;

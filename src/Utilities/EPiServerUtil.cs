@@ -29,7 +29,7 @@ namespace Dorvatix.WebParts.Providers.Utilities
 
             var isEditModeScript = "document.getElementById('_isEditMode').value=(EPi.ope != null ? EPi.ope.isEditMode() : isEditMode());";
 
-            ScriptManager.RegisterStartupScript(sender as Page, typeof(ContextMenuPostBackHandler), "_setIsEditMode", isEditModeScript, true);
+            ScriptManager.RegisterStartupScript(page, typeof(ContextMenuPostBackHandler), "_setIsEditMode", isEditModeScript, true);
         }
 
         #region property methods

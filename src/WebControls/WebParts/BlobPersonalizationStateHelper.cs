@@ -44,7 +44,6 @@ namespace Dorvatix.WebParts.Providers.WebControls.WebParts
     ///</remarks>
     public class BlobPersonalizationStateHelper
     {
-        // Fields
         private static readonly ILog _log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
         /// <summary>
         /// Its Version becomes the version attribute on every generated root element.
@@ -718,14 +717,14 @@ namespace Dorvatix.WebParts.Providers.WebControls.WebParts
                                 // PermanentLinks erase any information about previous values. Parse as pageLink
                                 pd.Value = PermanentLinkUtility.FindPageReference(PermanentLinkUtility.GetGuid(valString));
                             }
-                            else if (pd is PropertyPageReference && isPermanentLink != false)
+                            else if (pd is PropertyPageReference && isPermanentLink)
                             {
                                 // Is not a permalink but a full valued pagereference
                                 pd.Value = PageReference.ParseUrl(valString);
                             }
                             else
                             {
-                                pd.Value = pd.ParseToObject((valString ?? string.Empty).ToString()).Value;
+                                pd.Value = pd.ParseToObject(valString ?? string.Empty).Value;
                             }
                             props.Add(name, pd);
                         }

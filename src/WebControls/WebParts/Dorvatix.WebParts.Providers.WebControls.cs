@@ -163,7 +163,7 @@ namespace Dorvatix.WebParts.Providers.WebControls.WebParts
 					string id = string.Format("{0}_{1}", newPageVersion.PageLink.ID, newPageVersion.PageLink.WorkID);
 
 					//point to the new version if the user has saved manually or the query id is provided by the client
-					UrlBuilder navigationUrl = new UrlBuilder(((Page)p).Request.RawUrl);
+					UrlBuilder navigationUrl = new UrlBuilder(p.Request.RawUrl);
 
 					// A plain Save always pins the redirect to the new working version; a publish
 					// only does so when the request already carried an id.
